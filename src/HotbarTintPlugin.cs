@@ -8,13 +8,13 @@ using UnityEngine;
 
 namespace HotbarTint;
 
-/// <summary>
-/// The version string is declared as a constant so the attribute, which needs a compile-time value,
-/// can use it.
-/// </summary>
 [BepInPlugin("nova.hotbartint", "Hotbar Tint", HotbarTintPlugin.Version)]
 public class HotbarTintPlugin : BaseUnityPlugin
 {
+    /// <summary>
+    /// The version string is declared as a constant so the attribute, which needs a compile-time value,
+    /// can use it.
+    /// </summary>
     public const string Version = "1.0.5";
 
     /// <summary>
