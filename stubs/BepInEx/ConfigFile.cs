@@ -34,10 +34,7 @@ public class ConfigFile
     {
         var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
         _entries.Add(entry);
-        if (_fileValues.TryGetValue(entry.Path, out var text))
-        {
-            entry.Text = text;
-        }
+        TakeFileValue(entry);
         if (SaveOnConfigSet)
         {
             Save();
@@ -48,9 +45,17 @@ public class ConfigFile
     public void Reload()
     {
         Read();
-        foreach (var entry in _entries.Where(e => _fileValues.ContainsKey(e.Path)))
+        foreach (var entry in _entries)
         {
-            entry.Text = _fileValues[entry.Path];
+            TakeFileValue(entry);
+        }
+    }
+
+    private void TakeFileValue(ConfigEntryBase entry)
+    {
+        if (_fileValues.TryGetValue(entry.Path, out var text))
+        {
+            entry.Text = text;
         }
     }
 
