@@ -162,7 +162,7 @@ public sealed class JobTests : IDisposable
         var log = _log.ToString();
         Assert.Equal(2, log.Split("HotbarTint: error 1/3, resetting the Hotbar cache").Length - 1);
         Assert.Equal(2, log.Split("HotbarTint: error 2/3").Length - 1);
-        Assert.Single(log.Split("HotbarTint disabled after 3 errors in a row").Skip(1));
+        Assert.Equal(1, log.Split("HotbarTint disabled after 3 errors in a row").Length - 1);
 
         game.Inventory.m_items = new();
         Run(game, "equip 1 Axe", "wait 3");
